@@ -113,7 +113,7 @@ internal static class Updater
                 // completion is never assumed.
                 long total = resp.Content.Headers.ContentRange?.Length
                              ?? have + (resp.Content.Headers.ContentLength ?? 0);
-                await using (var f = new FileStream(tmp, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
+                using (var f = new FileStream(tmp, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
                 {
                     try { await (await resp.Content.ReadAsStreamAsync()).CopyToAsync(f); }
                     catch { /* connection dropped - resume on the next attempt */ }
