@@ -53,14 +53,15 @@ namespace Calletor
 
         // True when running as the installed copy (not the installer download).
         public static bool IsInstalledCopy =>
-            string.Equals(Path.GetFullPath(Environment.ProcessPath ?? Application.ExecutablePath),
+            string.Equals(Path.GetFullPath(Application.ExecutablePath),
                           Path.GetFullPath(Exe), StringComparison.OrdinalIgnoreCase);
 
         // Returns true when this process handled the install/uninstall and should exit.
         public static bool Handle(string[] args)
         {
-            // ProcessPath can be null, so the WinForms executable path is the fallback.
-            string self = Environment.ProcessPath ?? Application.ExecutablePath;
+            // The WinForms executable path names this exe; the process path would name the Mono
+            // runtime when the exe runs under Mono.
+            string self = Application.ExecutablePath;
 
             // Checked before anything else, so the uninstall entry works when it runs the
             // installed copy.

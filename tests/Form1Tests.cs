@@ -1,10 +1,24 @@
-using System.Reflection;
 using Calletor;
+using Microsoft.Web.WebView2.WinForms;
 
-public class Form1Tests
+public class Form1Tests : IDisposable
 {
-    private static bool IsAllowed(string uri) =>
-        (bool)typeof(Form1).GetMethod("IsAllowed", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { uri });
+    private readonly string log = Helpers.NewLog();
+
+    public void Dispose()
+    {
+        foreach (var v in new[] { "WEBVIEW2_STUB_NAVIGATE", "WEBVIEW2_STUB_NEW_WINDOW", "USER32_STUB_REFUSE" })
+            Environment.SetEnvironmentVariable(v, null);
+    }
+
+    private static Form1 Start()
+    {
+        var form = new Form1();
+        ((Task)Helpers.Call(typeof(Form1), form, "StartAsync")).Wait();
+        return form;
+    }
+
+    private static bool IsAllowed(string uri) => (bool)Helpers.Call(typeof(Form1), null, "IsAllowed", uri);
 
     [Fact]
     public void NavigationLockAllowsListedHttpsHostsAndTheirSubdomainsOnly()
@@ -13,10 +27,47 @@ public class Form1Tests
         Assert.True(IsAllowed("https://x.vdocipher.com/v"));
         Assert.False(IsAllowed("https://myvdocipher.com/"));
         Assert.False(IsAllowed("http://joincalletor.com/"));
-        Assert.False(IsAllowed("https://example.org/"));
         Assert.False(IsAllowed("not a uri"));
         Assert.True(IsAllowed("about:blank"));
         Assert.True(IsAllowed("data:text/plain,hi"));
         Assert.True(IsAllowed("blob:https://joincalletor.com/1"));
+    }
+
+    [Fact]
+    public void AllowedHostsLoadAndOthersAreCancelled()
+    {
+        Environment.SetEnvironmentVariable("WEBVIEW2_STUB_NAVIGATE",
+            "https://x.vdocipher.com/v https://example.org/a ftp://example.org/f");
+        using var form = Start();
+        string text = File.ReadAllText(log);
+        Assert.Contains("navigated https://joincalletor.com/?app=win", text);
+        Assert.Contains("cancelled https://example.org/a", text);
+        Assert.Contains("cancelled ftp://example.org/f", text);
+        Assert.Equal("https://x.vdocipher.com/v", Helpers.Field<WebView2>(form, "web").CoreWebView2.Source);
+    }
+
+    [Fact]
+    public void NewWindowsNeverOpenAndOnlyMainSiteLinksLoadInTheWindow()
+    {
+        Environment.SetEnvironmentVariable("WEBVIEW2_STUB_NEW_WINDOW", "https://t.me/course https://joincalletor.com/lesson");
+        using var form = Start();
+        string text = File.ReadAllText(log);
+        Assert.Contains("new window https://t.me/course handled", text);
+        Assert.Contains("new window https://joincalletor.com/lesson handled", text);
+        Assert.DoesNotContain("navigated https://t.me/course", text);
+        Assert.Equal("https://joincalletor.com/lesson", Helpers.Field<WebView2>(form, "web").CoreWebView2.Source);
+    }
+
+    [Fact]
+    public void CaptureExclusionFallsBackToMonitorAffinityWhenRefused()
+    {
+        using (var form = new Form1()) Assert.NotEqual(IntPtr.Zero, form.Handle);
+        Assert.Contains("0x11 -> ok", File.ReadAllText(log));
+        Assert.DoesNotContain("0x1 ->", File.ReadAllText(log));
+
+        Environment.SetEnvironmentVariable("USER32_STUB_REFUSE", "0x11");
+        using (var form = new Form1()) Assert.NotEqual(IntPtr.Zero, form.Handle);
+        Assert.Contains("0x11 -> refused", File.ReadAllText(log));
+        Assert.Contains("0x1 -> ok", File.ReadAllText(log));
     }
 }
