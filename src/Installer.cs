@@ -206,7 +206,10 @@ namespace Calletor
         // Create a .lnk via WScript.Shell late-bound (no COM interop references needed).
         private static void Shortcut(string lnk)
         {
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType;
+            // Mono has no COM activation and throws; the class named like the ProgID stands in.
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+            catch (NotImplementedException) { shellType = Type.GetType("WScript.Shell, WScript"); }
             // Without WScript.Shell the shortcut is skipped silently. Other COM errors propagate
             // to Install's catch.
             if (shellType == null) return;

@@ -43,7 +43,7 @@ public class Form1Tests : IDisposable
         Assert.Contains("navigated https://joincalletor.com/?app=win", text);
         Assert.Contains("cancelled https://example.org/a", text);
         Assert.Contains("cancelled ftp://example.org/f", text);
-        Assert.Equal("https://x.vdocipher.com/v", Helpers.Field<WebView2>(form, "web").CoreWebView2.Source);
+        Assert.Equal("https://x.vdocipher.com/v", Helpers.Field<WebView2>(typeof(Form1), form, "web").CoreWebView2.Source);
     }
 
     [Fact]
@@ -55,7 +55,7 @@ public class Form1Tests : IDisposable
         Assert.Contains("new window https://t.me/course handled", text);
         Assert.Contains("new window https://joincalletor.com/lesson handled", text);
         Assert.DoesNotContain("navigated https://t.me/course", text);
-        Assert.Equal("https://joincalletor.com/lesson", Helpers.Field<WebView2>(form, "web").CoreWebView2.Source);
+        Assert.Equal("https://joincalletor.com/lesson", Helpers.Field<WebView2>(typeof(Form1), form, "web").CoreWebView2.Source);
     }
 
     [Fact]
