@@ -4,16 +4,30 @@ using Microsoft.Web.WebView2.WinForms;
 public class Form1Tests : IDisposable
 {
     private readonly string log = Helpers.NewLog();
+    private readonly List<Form1> forms = new();
 
+    // The guard timer outlives a disposed form, so it is stopped here.
     public void Dispose()
     {
+        foreach (var form in forms)
+        {
+            Helpers.Field<System.Windows.Forms.Timer>(typeof(Form1), form, "guard").Dispose();
+            form.Dispose();
+        }
         foreach (var v in new[] { "WEBVIEW2_STUB_NAVIGATE", "WEBVIEW2_STUB_NEW_WINDOW", "USER32_STUB_REFUSE" })
             Environment.SetEnvironmentVariable(v, null);
     }
 
-    private static Form1 Start()
+    private Form1 New()
     {
         var form = new Form1();
+        forms.Add(form);
+        return form;
+    }
+
+    private Form1 Start()
+    {
+        var form = New();
         ((Task)Helpers.Call(typeof(Form1), form, "StartAsync")).Wait();
         return form;
     }
@@ -38,7 +52,7 @@ public class Form1Tests : IDisposable
     {
         Environment.SetEnvironmentVariable("WEBVIEW2_STUB_NAVIGATE",
             "https://x.vdocipher.com/v https://example.org/a ftp://example.org/f");
-        using var form = Start();
+        var form = Start();
         string text = File.ReadAllText(log);
         Assert.Contains("navigated https://joincalletor.com/?app=win", text);
         Assert.Contains("cancelled https://example.org/a", text);
@@ -50,7 +64,7 @@ public class Form1Tests : IDisposable
     public void NewWindowsNeverOpenAndOnlyMainSiteLinksLoadInTheWindow()
     {
         Environment.SetEnvironmentVariable("WEBVIEW2_STUB_NEW_WINDOW", "https://t.me/course https://joincalletor.com/lesson");
-        using var form = Start();
+        var form = Start();
         string text = File.ReadAllText(log);
         Assert.Contains("new window https://t.me/course handled", text);
         Assert.Contains("new window https://joincalletor.com/lesson handled", text);
@@ -61,12 +75,12 @@ public class Form1Tests : IDisposable
     [Fact]
     public void CaptureExclusionFallsBackToMonitorAffinityWhenRefused()
     {
-        using (var form = new Form1()) Assert.NotEqual(IntPtr.Zero, form.Handle);
+        Assert.NotEqual(IntPtr.Zero, New().Handle);
         Assert.Contains("0x11 -> ok", File.ReadAllText(log));
         Assert.DoesNotContain("0x1 ->", File.ReadAllText(log));
 
         Environment.SetEnvironmentVariable("USER32_STUB_REFUSE", "0x11");
-        using (var form = new Form1()) Assert.NotEqual(IntPtr.Zero, form.Handle);
+        Assert.NotEqual(IntPtr.Zero, New().Handle);
         Assert.Contains("0x11 -> refused", File.ReadAllText(log));
         Assert.Contains("0x1 -> ok", File.ReadAllText(log));
     }
