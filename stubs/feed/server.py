@@ -45,7 +45,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 443), Handler)
 tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-here = os.path.dirname(os.path.abspath(__file__))
-tls.load_cert_chain(os.path.join(here, "cert.pem"), os.path.join(here, "key.pem"))
+tls.load_cert_chain("/usr/local/share/calletor-feed/cert.pem", "/usr/local/share/calletor-feed/key.pem")
 server.socket = tls.wrap_socket(server.socket, server_side=True)
 server.serve_forever()
