@@ -68,6 +68,14 @@ public class InstallerTests
     }
 
     [Fact]
+    public void PortableRunsWhereItIsWithoutInstalling()
+    {
+        using var dialogs = new Dialogs(DialogResult.Cancel);
+        Assert.False(Installer.Handle(new[] { "--portable" }));
+        Assert.Equal(0, dialogs.Shown);
+    }
+
+    [Fact]
     public void UninstallRemovesEverythingOnlyWhenConfirmed()
     {
         Assert.Equal(0, Install(DialogResult.Cancel, silent: true));
