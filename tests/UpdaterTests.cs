@@ -36,7 +36,7 @@ public class UpdaterTests : IClassFixture<FeedServer>
         this.feed = feed;
         new Random(1).NextBytes(setup);
         File.WriteAllBytes(Path.Combine(feed.Folder, "setup.exe"), setup);
-        sha = BitConverter.ToString(SHA256.Create().ComputeHash(setup)).Replace("-", "");
+        sha = Sha(setup);
         Updater.Clean();
     }
 
@@ -54,7 +54,7 @@ public class UpdaterTests : IClassFixture<FeedServer>
         File.WriteAllText(Path.Combine(Folder, "pending.json"), $"{{\"version\":\"{version}\",\"url\":\"\",\"sha256\":\"{sha256}\"}}");
     }
 
-    private static string Sha(string file) => BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(file))).Replace("-", "");
+    private static string Sha(byte[] data) => BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "");
 
     [Fact]
     public void OnlyAParsableVersionAboveThisBuildIsNewer()
@@ -109,10 +109,10 @@ public class UpdaterTests : IClassFixture<FeedServer>
     [Fact]
     public void ApplyPendingStartsOnlyANewerMatchingInstallerAndCleansTheRest()
     {
-        WritePending("1.6.0", Sha("/bin/true"));
+        WritePending("1.6.0", Sha(File.ReadAllBytes("/bin/true")));
         Assert.True(Updater.ApplyPending());
 
-        WritePending("1.5.1", Sha("/bin/true"));
+        WritePending("1.5.1", Sha(File.ReadAllBytes("/bin/true")));
         Assert.False(Updater.ApplyPending());
         Assert.False(Directory.Exists(Folder));
 
