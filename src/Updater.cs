@@ -102,11 +102,11 @@ internal static class Updater
                 // A 416 response to a range starting at our length means the file is already
                 // complete. The hash check in the caller still decides whether it is usable.
                 if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) return true;
+                resp.EnsureSuccessStatusCode();
                 // The server ignored the Range header and is sending the whole file, so start over
                 // rather than append a second copy.
                 if (have > 0 && resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
                 { File.Delete(tmp); have = 0; }
-                resp.EnsureSuccessStatusCode();
 
                 // For a 206 response, Content-Range holds the full size. Otherwise the size is the
                 // bytes already on disk plus the body length, and it is 0 when unknown, so
