@@ -46,7 +46,7 @@ internal static class Updater
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("NorneVex/1.5.1");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("NorneVex/" + Installer.Version);
             // The tick count makes every request URL unique, so caches never serve an old feed.
             var json = await http.GetStringAsync(Feed + "?t=" + DateTime.UtcNow.Ticks);
             var info = JsonSerializer.Deserialize<Info>(json);
@@ -132,7 +132,7 @@ internal static class Updater
     /// newer.
     /// </summary>
     private static bool Newer(string v) =>
-        Version.TryParse(v, out var nv) && Version.TryParse("1.5.1", out var cv) && nv > cv;
+        Version.TryParse(v, out var nv) && Version.TryParse(Installer.Version, out var cv) && nv > cv;
 
     private static bool HashOk(string file, string sha)
     {
